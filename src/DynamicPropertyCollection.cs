@@ -87,7 +87,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
                         }
                         else if(property.DynamicValue != null)
                         {
-                            return property.DynamicValue[rest];
+                            return property.DynamicValue.Properties[rest];
                         }
                     }
                     return null;

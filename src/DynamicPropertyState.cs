@@ -1,0 +1,9 @@
+namespace Renlerio.MPC.Utilities.DynamicServiceProxy
+{
+    public enum DynamicPropertyState
+    {
+        Unchanged,
+        New,
+        Modified
+    }
+}

@@ -1,0 +1,8 @@
+namespace Renlerio.MPC.Utilities.DynamicServiceProxy
+{
+    public enum DynamicServiceType
+    {
+        WcfService,
+        ODataService
+    }
+}
