@@ -12,7 +12,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy.Tests
     public class JsonHttpClientTests
     {
         [Fact]
-        public void PostAndParseAsJObjectSendsTheBodyAndAuthorization()
+        public async Task PostAndParseAsJObjectSendsTheBodyAndAuthorization()
         {
             string prefix = "http://127.0.0.1:" + Loopback.FreePort() + "/";
             using (var listener = new HttpListener())
@@ -30,7 +30,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy.Tests
 
                 JObject result = JsonHttpClient.PostAndParseAsJObject(prefix, "{\"name\":\"Ada\"}", "Bearer demo");
 
-                echo.Wait();
+                await echo;
                 Assert.Equal("Ada", (string)result["body"]["name"]);
                 Assert.Equal("Bearer demo", (string)result["authorization"]);
             }
