@@ -22,7 +22,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
             : this()
         {
             _sourceObject = sourceObj;
-            ConcreteType = sourceObj.GetType();
+            ConcreteType = sourceObj?.GetType();
             if(sourceObj != null && ConcreteType.IsArray)
             {
                 _arrayValues = new List<DynamicEntity>();
@@ -31,7 +31,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
                     _arrayValues.Add(new DynamicEntity(value));
                 }
             }
-            else
+            else if (sourceObj != null)
                 DynamicEntityUtil.PopulateDynamicEntityFromObject(this, sourceObj);  // use this reference for proper type when used by subclasses
         }
 

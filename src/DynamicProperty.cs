@@ -263,6 +263,11 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
                     {
                         return DateTimeOffset.Equals((DateTimeOffset)val1, (DateTimeOffset)val2);
                     }
+
+                    if (type1 == type2)
+                    {
+                        return val1.Equals(val2);
+                    }
                     
                     //double and non-double types (like int) can compared using double primitive type
                     //(beware of potential floating point rounding issues)

@@ -56,7 +56,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
 
         public bool IsReadOnly
         {
-            get { return ((ICollection<DynamicProperty>)_properties).IsReadOnly; }
+            get { return ((ICollection<KeyValuePair<string, DynamicProperty>>)_properties).IsReadOnly; }
         }
 
         public DynamicProperty GetProperty(string propertyName)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Renlerio.MPC.Utilities.DynamicServiceProxy;
 using Xunit;
 
@@ -28,6 +29,8 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy.Tests
 
             public int Quantity { get; set; }
 
+            public Guid Reference { get; set; }
+
             public string Note { get; set; }
 
             public Address Address { get; set; }
@@ -52,6 +55,28 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy.Tests
             entity.GetProperty("Placed").ResetProperty();
             Assert.Equal(default(DateTime), entity.GetValue("Placed"));
             Assert.Equal(DynamicPropertyState.Unchanged, entity.GetProperty("Placed").State);
+        }
+
+        [Fact]
+        public void SettingAStructValueComparesItWithTheHeldOne()
+        {
+            Guid reference = Guid.NewGuid();
+            DynamicEntity entity = new Order { Reference = reference }.ToDynamicEntity();
+
+            entity.SetValue("Reference", reference);
+            Assert.Equal(DynamicPropertyState.Unchanged, entity.GetProperty("Reference").State);
+            entity.SetValue("Reference", Guid.NewGuid());
+            Assert.Equal(DynamicPropertyState.Modified, entity.GetProperty("Reference").State);
+        }
+
+        [Fact]
+        public void ArrayWithANullElementWrapsEachElementInAWritableCollection()
+        {
+            var entity = new DynamicEntity(new Order[] { null, new Order { Quantity = 3 } });
+
+            Assert.Null(entity.ArrayValues[0].SourceObject);
+            Assert.Equal(3, entity.ArrayValues[1].GetValue("Quantity"));
+            Assert.False(((ICollection<DynamicProperty>)entity.ArrayValues[1].Properties).IsReadOnly);
         }
 
         [Fact]
