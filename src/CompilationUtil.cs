@@ -21,12 +21,18 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
                 string assemblyFilePath = string.Concat(rootDirectory, Path.DirectorySeparatorChar, new Guid());
 
                 AppDomain compilationDomain = AppDomain.CreateDomain("CompilationDomain");
+                try
+                {
+                    CompilationUtil wrapper = (CompilationUtil)compilationDomain.CreateInstanceAndUnwrap("Renlerio.MPC.Utilities.DynamicServiceProxy", "Renlerio.MPC.Utilities.DynamicServiceProxy.CompilationUtil");
 
-                CompilationUtil wrapper = (CompilationUtil)compilationDomain.CreateInstanceAndUnwrap("Renlerio.MPC.Utilities.DynamicServiceProxy", "Renlerio.MPC.Utilities.DynamicServiceProxy.CompilationUtil");
+                    byte[] compileAssemblyBytes = wrapper.CompileAndReturnBytes(codeCompileUnit, codeDomProvider, paramArgs, assemblyFilePath);
 
-                byte[] compileAssemblyBytes = wrapper.CompileAndReturnBytes(codeCompileUnit, codeDomProvider, paramArgs, assemblyFilePath);
-
-                return compileAssemblyBytes;
+                    return compileAssemblyBytes;
+                }
+                finally
+                {
+                    AppDomain.Unload(compilationDomain);
+                }
             }
         }
 
@@ -36,7 +42,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
             compilerParameters.OutputAssembly = assemblyFilePath;
             compilerParameters.GenerateInMemory = false;
             CompilerResults compilerResults = codeDomProvider.CompileAssemblyFromDom(compilerParameters, codeCompileUnit);
-            if (compilerResults.Errors.Count > 0)
+            if (compilerResults.Errors.HasErrors)
             {
                 throw new ProxyGenerationException(string.Format("{0} errors while compiling the assembly: {1}", compilerResults.Errors.Count, getFormattedCompilerErrorMessages(compilerResults.Errors)));
             }
@@ -49,7 +55,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
             CompilerParameters compilerParameters = new CompilerParameters(paramArgs);
             compilerParameters.GenerateInMemory = true;
             CompilerResults compilerResults = codeDomProvider.CompileAssemblyFromDom(compilerParameters, codeCompileUnit);
-            if (compilerResults.Errors.Count > 0)
+            if (compilerResults.Errors.HasErrors)
             {
                 throw new ProxyGenerationException(string.Format("{0} errors while compiling the assembly: {1}", compilerResults.Errors.Count, getFormattedCompilerErrorMessages(compilerResults.Errors)));
             }

@@ -59,5 +59,14 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy.Tests
             Assert.Contains("CS0103", inMemory.Message);
             Assert.Contains("CS0103", toBytes.Message);
         }
+
+        [Fact]
+        public void CompileWarningsDoNotFailTheCompilation()
+        {
+            var warned = new CodeSnippetCompileUnit("public class Warned { [System.Obsolete] void Old() { } void Use() { Old(); } }");
+
+            Assert.NotNull(CompilationUtil.CompileAndReturnAssembly(warned, new CSharpCodeProvider(), _references).GetType("Warned"));
+            Assert.NotEmpty(CompilationUtil.GetCompiledAssemblyBytes(warned, new CSharpCodeProvider(), _references));
+        }
     }
 }
