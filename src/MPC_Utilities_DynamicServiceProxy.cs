@@ -673,7 +673,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
 
                 client.DefaultRequestHeaders.Accept.Add(
                    new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
-                var content = new System.Net.Http.StringContent(body);
+                var content = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json");
 
                 var response = client.PostAsync(url, content);
                 response.Wait();

@@ -22,7 +22,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy.Tests
                 Task echo = Task.Run(() =>
                 {
                     HttpListenerContext context = listener.GetContext();
-                    var answer = new JObject { { "body", JToken.Parse(new StreamReader(context.Request.InputStream).ReadToEnd()) }, { "authorization", context.Request.Headers["Authorization"] } };
+                    var answer = new JObject { { "body", JToken.Parse(new StreamReader(context.Request.InputStream).ReadToEnd()) }, { "authorization", context.Request.Headers["Authorization"] }, { "contentType", context.Request.ContentType } };
                     byte[] bytes = Encoding.UTF8.GetBytes(answer.ToString());
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
@@ -33,6 +33,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy.Tests
                 await echo;
                 Assert.Equal("Ada", (string)result["body"]["name"]);
                 Assert.Equal("Bearer demo", (string)result["authorization"]);
+                Assert.StartsWith("application/json", (string)result["contentType"]);
             }
         }
     }
