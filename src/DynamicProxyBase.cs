@@ -59,7 +59,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
             {
                 foreach (TProxyInterface proxyValues in _proxies.Values)
                 {
-                    var value = proxyValues as IClientChannel;
+                    var value = proxyValues as ICommunicationObject;
                     if (value != null)
                     {
                         //https://msdn.microsoft.com/en-us/library/aa355056(v=vs.110).aspx
@@ -419,6 +419,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
             proxyGenerationInfo.WriteToFile = true;
             proxyGenerationInfo.CacheResult = false;
             proxyGenerationInfo.GenerateAssemblyBytes = true;
+            proxyGenerationInfo.ServiceType = ServiceType;
 
             var generationResults = generator.GenerateProxy(proxyGenerationInfo);
             return generationResults;

@@ -118,7 +118,11 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
             bool isValueType = typeReference.IsEnum();
             if (typeReference.IsPrimitive())
             {
-                Type clrType = _clrTypes[typeReference.PrimitiveKind()];
+                Type clrType;
+                if (!_clrTypes.TryGetValue(typeReference.PrimitiveKind(), out clrType))
+                {
+                    clrType = typeof(object);
+                }
                 typeName = "global::" + clrType.FullName;
                 isValueType = clrType.IsValueType;
             }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.ServiceModel;
 using Microsoft.OData.Client;
 using Renlerio.Common;
@@ -109,7 +110,19 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy.Tests
                 Assert.Equal("Ada", customer.GetValue("Name"));
                 Assert.Equal("Gold", customer.GetValue("Tier").ToString());
                 Assert.Equal("Oslo", customer.Properties["Address.City"]);
+                Assert.Null(customer.GetValue("Photo"));
                 Assert.Null(container.GetType().GetProperty("Prospects"));
+            }
+        }
+
+        [Fact]
+        public void GenerationResultsHoldTheBytesOfTheODataProxy()
+        {
+            using (var proxy = new CustomerProxy(_identifier, Authorization))
+            {
+                ProxyGenerationResults results = proxy.GetProxyGenerationResults();
+
+                Assert.NotNull(Assembly.Load(results.AssemblyBytes).GetType("Demo.Container"));
             }
         }
 

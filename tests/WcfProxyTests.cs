@@ -116,10 +116,13 @@ namespace Generated
             host.Open();
             try
             {
+                ICalculatorProxy client;
                 using (var proxy = new CalculatorProxy(new ServiceIdentifier(address), assemblyBytes, new EndpointAddress(address)))
                 {
-                    Assert.Equal(5, proxy.Calculator.Add(2, 3));
+                    client = proxy.Calculator;
+                    Assert.Equal(5, client.Add(2, 3));
                 }
+                Assert.Equal(CommunicationState.Closed, ((ICommunicationObject)client).State);
             }
             finally
             {
