@@ -318,8 +318,8 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
                 throw new InvalidOperationException(string.Format("BasicHttpBinding expected but a different binding was detected ({0} of type {1}).", name, type));
             }
 
-            binding.MaxReceivedMessageSize = 2147483647;
-            binding.MaxBufferSize = 2147483647;
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.MaxBufferSize = int.MaxValue;
             binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
 
             return binding;
@@ -346,9 +346,9 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
             binding.Security.Transport.ProtectionLevel = ProtectionLevel.EncryptAndSign;
             binding.Security.Message.ClientCredentialType = MessageCredentialType.Windows;
 
-            binding.MaxReceivedMessageSize = 2147483647;
-            binding.MaxBufferPoolSize = 2147483647;
-            binding.MaxBufferSize = 2147483647;
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.MaxBufferPoolSize = int.MaxValue;
+            binding.MaxBufferSize = int.MaxValue;
             binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
 
             return binding;
