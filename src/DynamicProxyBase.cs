@@ -57,9 +57,9 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
         {
             if (disposing)
             {
-                foreach (TProxyInterface proxyValues in _proxies.Values)
+                foreach (TProxyInterface proxy in _proxies.Values)
                 {
-                    var value = proxyValues as ICommunicationObject;
+                    var value = proxy as ICommunicationObject;
                     if (value != null)
                     {
                         //https://msdn.microsoft.com/en-us/library/aa355056(v=vs.110).aspx

@@ -203,7 +203,7 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
             ODataProxyGenerator pGen = new ODataProxyGenerator();
             string text = pGen.TransformText(metadataAddress.ToString(),proxyGenerationInfo.UsedEntitySets);
 
-            CodeSnippetCompileUnit com = new CodeSnippetCompileUnit(text);
+            CodeSnippetCompileUnit compileUnit = new CodeSnippetCompileUnit(text);
 
             Dictionary<string, string> providerOptions = new Dictionary<string, string>
 			{
@@ -214,11 +214,11 @@ namespace Renlerio.MPC.Utilities.DynamicServiceProxy
 
             if (proxyGenerationInfo.GenerateAssemblyBytes)
             {
-                results.AssemblyBytes = createProxyAssemblyBytes(com, codeDomProvider, proxyGenerationInfo.IncludeAssemblies);
+                results.AssemblyBytes = createProxyAssemblyBytes(compileUnit, codeDomProvider, proxyGenerationInfo.IncludeAssemblies);
             }
             else
             {
-                results.ProxyAssembly = createProxyAssembly(com, codeDomProvider, proxyGenerationInfo.IncludeAssemblies);
+                results.ProxyAssembly = createProxyAssembly(compileUnit, codeDomProvider, proxyGenerationInfo.IncludeAssemblies);
             }
 
 
